@@ -25,6 +25,8 @@ namespace SoundOfConfession
                 return false;
             }
 
+            // Placement gets the spot one step out of the clicked face; the clicked rope lies back.
+            if (blockSel.DidOffset) blockSel = new BlockSelection { Position = blockSel.Position.AddCopy(blockSel.Face.Opposite), Face = blockSel.Face };
             BlockPos transmissionPos = GetTransmissionForPlacement(world, blockSel);
             if (transmissionPos == null)
             {
@@ -33,13 +35,14 @@ namespace SoundOfConfession
             }
 
             // No rope block is placed here. The request goes to the transmission block entity as
-            // packet 1002, the same value as BlockBellTransmission.PacketExtendRope.
+            // packet 1002, the same value as BlockBellTransmission.PacketExtendRope. The server
+            // reports no placement, so only the transmission takes a rope from the hand.
             if (world.Side == EnumAppSide.Client)
             {
                 (api as ICoreClientAPI)?.Network.SendBlockEntityPacket(transmissionPos, 1002);
             }
 
-            return true;
+            return world.Side == EnumAppSide.Client;
         }
 
         public override bool OnBlockInteractStart(IWorldAccessor world, IPlayer byPlayer, BlockSelection blockSel)
