@@ -102,7 +102,7 @@ namespace Vintagestory.StandIn
         {
             CollectibleObject collectible = (CollectibleObject)Server.GetBlock(code) ?? Server.GetItem(code) ?? throw new ArgumentException("no block or item " + code);
             player.ActiveHotbarSlot.Itemstack = new ItemStack(collectible, quantity);
-            SyncInventories();
+            SyncToClient();
         }
 
         public void SelectSlot(Player player, int slot)
@@ -145,7 +145,7 @@ namespace Vintagestory.StandIn
             if (!(crucible?.Collectible is BlockSmeltedContainer)) throw new InvalidOperationException("no crucible in hand");
             Item ingot = Server.GetItem("game:ingot-" + metal) ?? throw new ArgumentException("no metal " + metal);
             BlockSmeltedContainer.SetContents(Server, crucible, new ItemStack(ingot), units, temperature);
-            SyncInventories();
+            SyncToClient();
         }
 
         BlockSelection Select(GameSide side, Player player, BlockPos pos, BlockFacing face, int box, Vec3d hit)
@@ -170,7 +170,7 @@ namespace Vintagestory.StandIn
             {
                 OnBothSides(player, Place);
             }
-            SyncInventories();
+            SyncToClient();
         }
 
         public void Click(Player player, BlockPos pos, BlockFacing face, int box = 0)
@@ -187,7 +187,7 @@ namespace Vintagestory.StandIn
                 Player p = On(side, player);
                 side.GetBlock(p.CurrentBlockSelection.Position).OnBlockInteractStop((ElapsedMilliseconds - since) / 1000f, side, p, p.CurrentBlockSelection);
             }
-            SyncInventories();
+            SyncToClient();
         }
 
         /// <summary>Runs on the client and, only if the client took it, on the server, as the game sends it on.</summary>
@@ -225,7 +225,11 @@ namespace Vintagestory.StandIn
             return placed;
         }
 
-        public void Break(Player player, BlockPos pos) => Server.BreakBlock(pos, player);
+        public void Break(Player player, BlockPos pos)
+        {
+            Server.BreakBlock(pos, player);
+            SyncToClient();
+        }
 
         /// <summary>The help hints that apply to the block now, for this player, on the client.</summary>
         public WorldInteraction[] Hints(Player player, BlockPos pos, int box = 0)
@@ -265,16 +269,7 @@ namespace Vintagestory.StandIn
                 BlockPos inside = new BlockPos((int)Math.Floor(entity.Pos.X), (int)Math.Floor(entity.Pos.Y), (int)Math.Floor(entity.Pos.Z));
                 foreach (BlockPos pos in new[] { inside, inside.DownCopy() }) Server.GetBlock(pos).OnEntityCollide(Server, entity, pos, BlockFacing.UP, new Vec3d(0, 0, 0), false);
             }
-            foreach (BlockPos pos in DirtyEntities.ToArray())
-            {
-                DirtyEntities.Remove(pos);
-                BlockEntity from = Server.GetBlockEntity(pos), to = Client.GetBlockEntity(pos);
-                if (from == null || to == null) continue;
-                TreeAttribute tree = new TreeAttribute();
-                from.ToTreeAttributes(tree);
-                to.FromTreeAttributes((ITreeAttribute)tree.Clone(), Client);
-            }
-            SyncInventories();
+            SyncToClient();
             foreach (IRenderer renderer in Client.Renderers.ToArray()) renderer.OnRenderFrame(StepMs / 1000f, EnumRenderStage.Opaque);
             foreach (BlockPos pos in DirtyClientBlocks.ToArray())
             {
@@ -291,9 +286,18 @@ namespace Vintagestory.StandIn
             }
         }
 
-        /// <summary>The client's hotbars follow the server's.</summary>
-        void SyncInventories()
+        /// <summary>Sends the server's block entities marked dirty to the client; the client's hotbars follow the server's.</summary>
+        void SyncToClient()
         {
+            foreach (BlockPos pos in DirtyEntities.ToArray())
+            {
+                DirtyEntities.Remove(pos);
+                BlockEntity from = Server.GetBlockEntity(pos), to = Client.GetBlockEntity(pos);
+                if (from == null || to == null) continue;
+                TreeAttribute tree = new TreeAttribute();
+                from.ToTreeAttributes(tree);
+                to.FromTreeAttributes((ITreeAttribute)tree.Clone(), Client);
+            }
             foreach (Player server in Server.Players)
             {
                 Player client = On(Client, server);
