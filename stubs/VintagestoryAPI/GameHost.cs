@@ -37,7 +37,8 @@ namespace Vintagestory.StandIn
     {
         /// <summary>The game clock advances in steps of this many milliseconds.</summary>
         public const int StepMs = 50;
-        public readonly GameSide Client, Server;
+        public readonly ClientSide Client;
+        public readonly ServerSide Server;
         public readonly List<LogEntry> Log = new List<LogEntry>();
         public readonly List<string> AssetRoots = new List<string>();
         public readonly List<(string Owner, BlockPos Min, BlockPos Max)> Claims = new List<(string, BlockPos, BlockPos)>();
@@ -49,13 +50,13 @@ namespace Vintagestory.StandIn
         public GameHost(string gameAssets)
         {
             AssetRoots.Add(gameAssets);
-            Client = new GameSide(this, EnumAppSide.Client);
-            Server = new GameSide(this, EnumAppSide.Server);
+            Client = new ClientSide(this);
+            Server = new ServerSide(this);
             foreach (GameSide side in Sides) side.RegisterBlockClass("BlockSmeltedContainer", typeof(BlockSmeltedContainer));
         }
 
         /// <summary>The client first: it acts, and the server follows what it sends.</summary>
-        public GameSide[] Sides => new[] { Client, Server };
+        public GameSide[] Sides => new GameSide[] { Client, Server };
         public ICoreServerAPI ServerApi => Server;
 
         public static bool WildcardMatch(string pattern, string text) => Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$");

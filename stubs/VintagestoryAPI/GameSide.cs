@@ -1,6 +1,6 @@
 // Stand-in for the game: one side (server or client) of the host. It is that side's API, world,
-// block accessor, events, claims, assets, network, renderer and tesselator in one object, and it
-// writes what a player would see or hear to the host's event log.
+// block accessor, events, claims and assets in one object, and it writes what a player would see
+// or hear to the host's event log. The client side adds the client's API.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,8 +16,7 @@ using Vintagestory.API.Server;
 
 namespace Vintagestory.StandIn
 {
-    public class GameSide : ICoreClientAPI, ICoreServerAPI, IClientWorldAccessor, IBlockAccessor, IClientEventAPI, IClientNetworkAPI,
-        IRenderAPI, ITesselatorAPI, ILandClaimAPI, IAssetManager, ILogger
+    public abstract class GameSide : ICoreAPI, IWorldAccessor, IBlockAccessor, IEventAPI, ILandClaimAPI, IAssetManager, ILogger
     {
         public readonly GameHost Host;
         public EnumAppSide Side { get; }
@@ -26,16 +25,12 @@ namespace Vintagestory.StandIn
         public readonly List<Item> Items = new List<Item>();
         public readonly List<Player> Players = new List<Player>();
         public readonly List<Entity> Entities = new List<Entity>();
-        public readonly List<IRenderer> Renderers = new List<IRenderer>();
-        /// <summary>On the client: the player whose client acts now (it sends the packets, its camera draws).</summary>
-        public Player ActingPlayer;
         readonly Dictionary<BlockPos, int> blockIds = new Dictionary<BlockPos, int>();
         readonly Dictionary<BlockPos, BlockEntity> blockEntities = new Dictionary<BlockPos, BlockEntity>();
         readonly Dictionary<long, TickListener> listeners = new Dictionary<long, TickListener>();
-        long lastId;
-        StandardShader activeShader;
+        protected long lastId;
 
-        public GameSide(GameHost host, EnumAppSide side)
+        protected GameSide(GameHost host, EnumAppSide side)
         {
             Host = host;
             Side = side;
@@ -49,15 +44,10 @@ namespace Vintagestory.StandIn
 
         #region API
         public Dictionary<string, object> ObjectCache { get; } = new Dictionary<string, object>();
-        public IClientWorldAccessor World => this;
-        IWorldAccessor ICoreAPI.World => this;
+        public IWorldAccessor World => this;
         public IAssetManager Assets => this;
         public ILogger Logger => this;
-        public IClientEventAPI Event => this;
-        IEventAPI ICoreAPI.Event => this;
-        public IRenderAPI Render => this;
-        public ITesselatorAPI Tesselator => this;
-        public IClientNetworkAPI Network => this;
+        public IEventAPI Event => this;
         public void RegisterBlockClass(string className, Type blockType) => BlockClasses[className] = blockType;
         public void RegisterBlockEntityClass(string className, Type blockentityType) => BlockEntityClasses[className] = blockentityType;
         public void RegisterBlockBehaviorClass(string className, Type blockBehaviorType) => BehaviorClasses[className] = blockBehaviorType;
@@ -136,7 +126,6 @@ namespace Vintagestory.StandIn
         public Random Rand { get; } = new Random(1);
         public List<CollectibleObject> Collectibles { get; } = new List<CollectibleObject>();
         public IPlayer[] AllPlayers => Players.ToArray();
-        IClientPlayer IClientWorldAccessor.Player => ActingPlayer;
         public IPlayer PlayerByUid(string playerUid) => Players.Find(p => p.PlayerUID == playerUid);
         public Block GetBlock(AssetLocation code) => Blocks.Find(b => b.Code.Equals(code));
         public Item GetItem(AssetLocation code) => Items.Find(i => i.Code.Equals(code));
@@ -211,14 +200,8 @@ namespace Vintagestory.StandIn
             Log("sound", $"{SoundName(location)} at {posx} {posy} {posz}");
         }
 
-        public ILoadedSound LoadSound(SoundParams sound)
-        {
-            Log("sound-load", SoundName(sound.Location));
-            return new LoadedSound(this, sound.Location);
-        }
-
         /// <summary>Warns when the sound file (.ogg) is not among the assets.</summary>
-        string SoundName(AssetLocation location)
+        protected string SoundName(AssetLocation location)
         {
             string path = location.Path.EndsWith(".ogg") ? location.Path : location.Path + ".ogg";
             if (AssetPath(new AssetLocation(location.Domain, path)) == null) Log("warning", "missing sound " + location);
@@ -226,7 +209,7 @@ namespace Vintagestory.StandIn
         }
         #endregion
 
-        #region Events and network
+        #region Events
         public void PushEvent(string eventName, IAttribute data = null) => Log("event", $"{eventName} {data}");
 
         public long RegisterGameTickListener(Action<float> onGameTick, int millisecondInterval)
@@ -249,6 +232,50 @@ namespace Vintagestory.StandIn
             }
         }
 
+        #endregion
+
+        class TickListener
+        {
+            public Action<float> Handler;
+            public int Interval;
+            public long Last;
+        }
+
+        class Asset : IAsset
+        {
+            readonly string file;
+            public Asset(string file) { this.file = file; }
+            public T ToObject<T>() => JsonConvert.DeserializeObject<T>(File.ReadAllText(file));
+        }
+    }
+
+    public class ServerSide : GameSide, ICoreServerAPI
+    {
+        public ServerSide(GameHost host) : base(host, EnumAppSide.Server) { }
+    }
+
+    public class ClientSide : GameSide, ICoreClientAPI, IClientWorldAccessor, IClientEventAPI, IClientNetworkAPI, IRenderAPI, ITesselatorAPI
+    {
+        public readonly List<IRenderer> Renderers = new List<IRenderer>();
+        /// <summary>The player whose client acts now: it sends the packets, and its camera draws.</summary>
+        public Player ActingPlayer;
+        StandardShader activeShader;
+
+        public ClientSide(GameHost host) : base(host, EnumAppSide.Client) { }
+
+        public new IClientWorldAccessor World => this;
+        public new IClientEventAPI Event => this;
+        public IRenderAPI Render => this;
+        public ITesselatorAPI Tesselator => this;
+        public IClientNetworkAPI Network => this;
+        IClientPlayer IClientWorldAccessor.Player => ActingPlayer;
+
+        public ILoadedSound LoadSound(SoundParams sound)
+        {
+            Log("sound-load", SoundName(sound.Location));
+            return new LoadedSound(this, sound.Location);
+        }
+
         public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add(renderer);
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove(renderer);
 
@@ -257,7 +284,6 @@ namespace Vintagestory.StandIn
         {
             Host.Server.GetBlockEntity(pos)?.OnReceivedClientPacket(Host.Server.PlayerByUid(ActingPlayer.PlayerUID), packetId, data);
         }
-        #endregion
 
         #region Rendering and tesselation
         public IShaderProgram CurrentActiveShader => activeShader;
@@ -318,25 +344,11 @@ namespace Vintagestory.StandIn
         }
         #endregion
 
-        class TickListener
-        {
-            public Action<float> Handler;
-            public int Interval;
-            public long Last;
-        }
-
-        class Asset : IAsset
-        {
-            readonly string file;
-            public Asset(string file) { this.file = file; }
-            public T ToObject<T>() => JsonConvert.DeserializeObject<T>(File.ReadAllText(file));
-        }
-
         class StandardShader : IStandardShaderProgram
         {
-            readonly GameSide side;
+            readonly ClientSide side;
             public float[] Model = new Matrixf().Values;
-            public StandardShader(GameSide side) { this.side = side; }
+            public StandardShader(ClientSide side) { this.side = side; }
             public float[] ModelMatrix { set => Model = value; }
             public float[] ViewMatrix { set { } }
             public float[] ProjectionMatrix { set { } }
