@@ -481,10 +481,7 @@ namespace Vintagestory.API.Common.Entities
         }
     }
 
-    public class EntityItem : Entity
-    {
-        public ItemStack Itemstack;
-    }
+    public class EntityItem : Entity { }
 
     public class EntityControls
     {

@@ -42,7 +42,6 @@ namespace Vintagestory.API.Datastructures
     {
         public IntArrayAttribute(int[] value) : base(value) { }
         public override IAttribute Clone() => new IntArrayAttribute((int[])value.Clone());
-        public override string ToString() => "[" + string.Join(",", value) + "]";
     }
 
     public class ItemstackAttribute : ScalarAttribute<ItemStack>

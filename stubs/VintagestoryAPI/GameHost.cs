@@ -14,7 +14,6 @@ using Vintagestory.API.Common.Entities;
 using Vintagestory.API.Config;
 using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
-using Vintagestory.API.Server;
 using Vintagestory.GameContent;
 
 namespace Vintagestory.StandIn
@@ -57,7 +56,6 @@ namespace Vintagestory.StandIn
 
         /// <summary>The client first: it acts, and the server follows what it sends.</summary>
         public GameSide[] Sides => new GameSide[] { Client, Server };
-        public ICoreServerAPI ServerApi => Server;
 
         public static bool WildcardMatch(string pattern, string text) => Regex.IsMatch(text, "^" + Regex.Escape(pattern).Replace("\\*", ".*") + "$");
 

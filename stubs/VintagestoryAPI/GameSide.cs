@@ -185,7 +185,7 @@ namespace Vintagestory.StandIn
 
         public void SpawnItemEntity(ItemStack itemstack, Vec3d position, Vec3d velocity = null)
         {
-            AddEntity(new EntityItem { Itemstack = itemstack, Code = new AssetLocation("item"), Pos = position });
+            AddEntity(new EntityItem { Code = new AssetLocation("item"), Pos = position });
             Log("spawn-item", $"{itemstack} at {position}");
         }
 
@@ -276,7 +276,12 @@ namespace Vintagestory.StandIn
             return new LoadedSound(this, sound.Location);
         }
 
-        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null) => Renderers.Add(renderer);
+        /// <summary>Renderers are called in their render order.</summary>
+        public void RegisterRenderer(IRenderer renderer, EnumRenderStage renderStage, string profilingName = null)
+        {
+            Renderers.Add(renderer);
+            Renderers.Sort((a, b) => a.RenderOrder.CompareTo(b.RenderOrder));
+        }
         public void UnregisterRenderer(IRenderer renderer, EnumRenderStage renderStage) => Renderers.Remove(renderer);
 
         /// <summary>Sends the packet to the server's block entity at pos, from the acting player.</summary>

@@ -57,7 +57,6 @@ namespace Vintagestory.API.MathTools
         BlockFacing(string code, int x, int y, int z) { Code = code; Normali = new Vec3i(x, y, z); }
         public BlockFacing Opposite => Array.Find(ALLFACES, f => f.Normali.X == -Normali.X && f.Normali.Y == -Normali.Y && f.Normali.Z == -Normali.Z);
         public static BlockFacing FromCode(string code) => Array.Find(ALLFACES, f => f.Code == code?.ToLowerInvariant());
-        public override string ToString() => Code;
     }
 
     /// <summary>A 4x4 column-major matrix, as the shaders take it.</summary>
