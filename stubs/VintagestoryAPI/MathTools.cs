@@ -72,17 +72,29 @@ namespace Vintagestory.API.MathTools
             return this;
         }
 
-        public Matrixf Translate(double x, double y, double z) => Mul(0, 0, 0, 0, (float)x, (float)y, (float)z);
-        public Matrixf RotateX(float rad) => Mul(5, 6, 9, 10, MathF.Cos(rad), MathF.Sin(rad), -MathF.Sin(rad), MathF.Cos(rad));
-        public Matrixf RotateY(float rad) => Mul(0, 8, 2, 10, MathF.Cos(rad), MathF.Sin(rad), -MathF.Sin(rad), MathF.Cos(rad));
-
-        // Multiplies by an identity matrix with four cells (i..l) set to a..d, or, for a
-        // translation, with the last column set to x, y, z.
-        Matrixf Mul(int i, int j, int k, int l, float a, float b, float c, float d = 1)
+        public Matrixf Translate(double x, double y, double z)
         {
             float[] m = new Matrixf().Values;
-            if (i == j) { m[12] = a; m[13] = b; m[14] = c; }
-            else { m[i] = a; m[j] = b; m[k] = c; m[l] = d; }
+            m[12] = (float)x; m[13] = (float)y; m[14] = (float)z;
+            return Mul(m);
+        }
+
+        public Matrixf RotateX(float rad)
+        {
+            float[] m = new Matrixf().Values;
+            m[5] = m[10] = MathF.Cos(rad); m[6] = MathF.Sin(rad); m[9] = -m[6];
+            return Mul(m);
+        }
+
+        public Matrixf RotateY(float rad)
+        {
+            float[] m = new Matrixf().Values;
+            m[0] = m[10] = MathF.Cos(rad); m[8] = MathF.Sin(rad); m[2] = -m[8];
+            return Mul(m);
+        }
+
+        Matrixf Mul(float[] m)
+        {
             float[] r = new float[16];
             for (int col = 0; col < 4; col++)
                 for (int row = 0; row < 4; row++)
