@@ -252,7 +252,7 @@ namespace Vintagestory.StandIn
             ElapsedMilliseconds += StepMs;
             foreach (var held in heldSince.ToArray())
             {
-                Player player = On(Server, Server.PlayerByUid(held.Key));
+                Player player = (Player)Server.PlayerByUid(held.Key);
                 Client.ActingPlayer = On(Client, player);
                 bool goOn = true;
                 foreach (GameSide side in Sides)
