@@ -210,7 +210,8 @@ namespace SoundOfConfession
         public override void FromTreeAttributes(ITreeAttribute tree, IWorldAccessor worldForResolving)
         {
             base.FromTreeAttributes(tree, worldForResolving);
-            active = tree.GetBool("active");
+            // The pullers are not saved, so only the client takes the active state from the tree.
+            if (worldForResolving.Side == EnumAppSide.Client) active = tree.GetBool("active");
         }
 
         public override void ToTreeAttributes(ITreeAttribute tree)

@@ -152,6 +152,21 @@ namespace Vintagestory.StandIn
             if (Side == EnumAppSide.Server) Host.Client.SetBlock(blockId, pos);
         }
 
+        /// <summary>The block entity saves, unloads and loads again from the tree it saved, as when its chunk unloads and loads.</summary>
+        public void ReloadBlockEntity(BlockPos pos)
+        {
+            BlockEntity old = blockEntities[pos];
+            TreeAttribute tree = new TreeAttribute();
+            old.ToTreeAttributes(tree);
+            old.OnBlockUnloaded();
+            BlockEntity be = (BlockEntity)Activator.CreateInstance(old.GetType());
+            be.Pos = old.Pos;
+            be.Block = old.Block;
+            blockEntities[pos] = be;
+            be.FromTreeAttributes(tree, this);
+            be.Initialize(this);
+        }
+
         public void BreakBlock(BlockPos pos, IPlayer byPlayer, float dropQuantityMultiplier = 1)
         {
             Block block = GetBlock(pos);

@@ -70,6 +70,19 @@ public class RopeTests
     }
 
     [Fact]
+    public void APullAfterTheTransmissionReloadedMidPullRingsTheBells()
+    {
+        HangRope(1);
+        w.Host.Client.SendBlockEntityPacket(transmission, BlockBellTransmission.PacketPullStart);
+        w.Host.Wait(0.5f);
+        w.Host.Server.ReloadBlockEntity(transmission);
+        w.Host.Wait(12);
+        w.Host.Press(w.Alice, At(0, 4, 0), BlockFacing.EAST);
+        w.Host.Wait(3);
+        Assert.All(beside, pos => Assert.Equal(1, w.Baked(pos)));
+    }
+
+    [Fact]
     public void AClaimRefusesAPullButNeverARelease()
     {
         HangRope(1);
