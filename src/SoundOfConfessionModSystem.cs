@@ -158,7 +158,7 @@ namespace SoundOfConfession
                         world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
                     }
 
-                    world.PlaySoundAt(new AssetLocation(PickUpSound), pos.X, pos.Y, pos.Z, byPlayer, true, 32, 1f);
+                    if (PickUpSound != null) world.PlaySoundAt(new AssetLocation(PickUpSound), pos.X, pos.Y, pos.Z, byPlayer, true, 32, 1f);
                 }
             }
             return true;

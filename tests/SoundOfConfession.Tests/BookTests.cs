@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Xunit;
 using static SoundOfConfession.Tests.World;
@@ -76,6 +78,21 @@ public class BookTests
         w.Host.Click(w.Alice, book, BlockFacing.UP);
         Assert.Equal("game:air", w.Code(book));
         Assert.Equal("1x confession:book-0-north at 0.5 1.1 0.5", w.Since(marker, "server", "spawn-item").Single().Text);
+    }
+
+    [Fact]
+    public void ABookWithoutAPickUpSoundIsStillPickedUp()
+    {
+        foreach (var side in w.Host.Sides)
+            foreach (var block in side.Blocks.Where(b => b.Code.Path.StartsWith("book-")))
+            {
+                block.Attributes = null;
+                block.BlockBehaviors[0].Initialize(new JsonObject(new JObject()));
+            }
+        Place();
+        w.Host.Click(w.Alice, book, BlockFacing.UP);
+        Assert.Equal("confession:book-0-north", w.Hand(w.Alice)!.Collectible.Code.ToString());
+        Assert.Empty(w.Since(0, "server", "sound"));
     }
 
     [Fact]
