@@ -32,7 +32,7 @@ namespace SoundOfConfession
 		{
 			get
 			{
-				return base.Block.LastCodePart();
+				return Block.LastCodePart();
 			}
 		}
 
@@ -43,25 +43,23 @@ namespace SoundOfConfession
 				// Rotation about Y by facing. For example, west is pi/2, about 1.571 rad (90°),
 				// and east is 1.5*pi, about 4.712 rad. Any other code part gives 0, the same as
 				// north.
-				float num = 0f;
-				string orientation = Orientation;
-				string text = orientation;
-				switch (text)
+				float angle = 0f;
+				switch (Orientation)
 				{
 					case "north":
-						num = 0f;
+						angle = 0f;
 						break;
 					case "west":
-						num = (float)Math.PI / 2f;
+						angle = (float)Math.PI / 2f;
 						break;
 					case "south":
-						num = (float)Math.PI;
+						angle = (float)Math.PI;
 						break;
 					case "east":
-						num = (float)Math.PI * 1.5f;
+						angle = (float)Math.PI * 1.5f;
 						break;
 				}
-				return num;
+				return angle;
 			}
 		}
 
@@ -104,14 +102,14 @@ namespace SoundOfConfession
 			};
 
 			// figure out where to read the builder properties
-			if (base.Block.Attributes != null)
+			if (Block.Attributes != null)
 			{
 				bellSimulation = new BellSimulation(dirtyModel, 
-							base.Block.Attributes["bellScaleFactor"].AsFloat(1.0F), 
-							base.Block.Attributes["maxAngle"].AsFloat(45.0f),
-							base.Block.Attributes["rampUpTime"].AsFloat(1.0f), 
-							base.Block.Attributes["rampDownTime"].AsFloat(1.0f), 
-							base.Block.Attributes["minStrikingPower"].AsFloat(0.5f));
+							Block.Attributes["bellScaleFactor"].AsFloat(1.0F), 
+							Block.Attributes["maxAngle"].AsFloat(45.0f),
+							Block.Attributes["rampUpTime"].AsFloat(1.0f), 
+							Block.Attributes["rampDownTime"].AsFloat(1.0f), 
+							Block.Attributes["minStrikingPower"].AsFloat(0.5f));
 			}
 			else
 			{
@@ -128,32 +126,32 @@ namespace SoundOfConfession
 				{
 					bellSoundA = ((IClientWorldAccessor)api.World).LoadSound(new SoundParams
 					{
-						Location = new AssetLocation("confession", base.Block.Attributes != null ? base.Block.Attributes["bellSoundA"].AsString() : "sounds/block/bell-large.ogg"),
+						Location = new AssetLocation("confession", Block.Attributes != null ? Block.Attributes["bellSoundA"].AsString() : "sounds/block/bell-large.ogg"),
 						ShouldLoop = false,
 						Position = Pos.ToVec3f().Add(0.5f, 0.25f, 0.5f),
 						DisposeOnFinish = false,
 						Volume = 1f,
-						Range = base.Block.Attributes["enemyDamageRadius"].AsFloat(0f),
+						Range = Block.Attributes["enemyDamageRadius"].AsFloat(0f),
 						ReferenceDistance = 16f,
 						SoundType = EnumSoundType.Entity
 					});
 					bellSoundB = ((IClientWorldAccessor)api.World).LoadSound(new SoundParams
 					{
-						Location = new AssetLocation("confession", base.Block.Attributes != null ? base.Block.Attributes["bellSoundA"].AsString() : "sounds/block/bell-large.ogg"),
+						Location = new AssetLocation("confession", Block.Attributes != null ? Block.Attributes["bellSoundA"].AsString() : "sounds/block/bell-large.ogg"),
 						ShouldLoop = false,
 						Position = Pos.ToVec3f().Add(0.5f, 0.25f, 0.5f),
 						DisposeOnFinish = false,
 						Volume = 1f,
-						Range = base.Block.Attributes["enemyDamageRadius"].AsFloat(0f),
+						Range = Block.Attributes["enemyDamageRadius"].AsFloat(0f),
 						ReferenceDistance = 16f,
 						SoundType = EnumSoundType.Entity
 					});
-					if (base.Block.Attributes != null)
+					if (Block.Attributes != null)
 					{
-						bellSoundA.SetPitch(base.Block.Attributes["bellSoundPitch"].AsFloat(1f));
+						bellSoundA.SetPitch(Block.Attributes["bellSoundPitch"].AsFloat(1f));
 						// The second chime's pitch is 1% lower, so alternate strikes differ
 						// slightly. For example, 1.0 becomes 0.99.
-						bellSoundB.SetPitch(base.Block.Attributes["bellSoundPitch"].AsFloat(1f)*0.99F);
+						bellSoundB.SetPitch(Block.Attributes["bellSoundPitch"].AsFloat(1f)*0.99F);
 					}
 				}
 				// The renderer draws the swinging parts. It gets clones so its transforms cannot
@@ -368,8 +366,8 @@ namespace SoundOfConfession
 			if (bellSimulation.IsStriking())
 			{
 					// on server, apply damage to enemies around
-				foreach (var entity in Api.World.GetEntitiesAround(Pos.ToVec3d(), base.Block.Attributes["enemyDamageRadius"].AsFloat(),
-							base.Block.Attributes["EnemyDamageRadius"].AsFloat(), foundEntity => foundEntity.Code.Path.Contains("drifter")))
+				foreach (var entity in Api.World.GetEntitiesAround(Pos.ToVec3d(), Block.Attributes["enemyDamageRadius"].AsFloat(),
+							Block.Attributes["EnemyDamageRadius"].AsFloat(), foundEntity => foundEntity.Code.Path.Contains("drifter")))
 				{
 					entity.ReceiveDamage(new DamageSource
 						{
@@ -378,7 +376,7 @@ namespace SoundOfConfession
 							Type = EnumDamageType.BluntAttack,
 							SourcePos = Pos.ToVec3d()
 						},
-						base.Block.Attributes["EnemyDamage"].AsFloat());
+						Block.Attributes["EnemyDamage"].AsFloat());
 				}
 			}
 			// if bell is not at rest, mark dirty
@@ -399,12 +397,12 @@ namespace SoundOfConfession
 			// The cache key includes the block code, so each bell variant caches its own points.
 			// ObjectCache is shared across the API, so the suffix keeps these entries apart from
 			// the mesh entries.
-			string key = ((Block)Block).Code.ToString() + "-ap-" + name;
-			if (!((ICoreAPICommon)Api).ObjectCache.TryGetValue(key, out var value))
+			string key = Block.Code.ToString() + "-ap-" + name;
+			if (!Api.ObjectCache.TryGetValue(key, out var value))
 			{
-				Vec3f vec3f = LoadAttachmentPoint(name);
-				((ICoreAPICommon)Api).ObjectCache[key] = vec3f;
-				return vec3f;
+				Vec3f point = LoadAttachmentPoint(name);
+				Api.ObjectCache[key] = point;
+				return point;
 			}
 			return value as Vec3f;
 		}
@@ -416,22 +414,21 @@ namespace SoundOfConfession
 			{
 				case "RotorAxis":
 				case "BellAttachmentFrame":
-					asset = ((Block)Block).Attributes["shapes"]["frame"].AsString();
+					asset = Block.Attributes["shapes"]["frame"].AsString();
 					break;
 				case "BellAttachmentBell":
-					asset = ((Block)Block).Attributes["shapes"]["bell"].AsString();
+					asset = Block.Attributes["shapes"]["bell"].AsString();
 					break;
 				default:
 					return null;
 			}
 			Shape shape = Api.Assets.TryGet(new AssetLocation("confession", asset + ".json")).ToObject<Shape>();
 			shape.ResolveReferences(Api.Logger, "");
-			AttachmentPoint[] attachmentPoints;
 			foreach (ShapeElement shapeElement in shape.Elements)
 			{
 				if (shapeElement.AttachmentPoints != null)
 				{
-					attachmentPoints = shapeElement.AttachmentPoints;
+					AttachmentPoint[] attachmentPoints = shapeElement.AttachmentPoints;
 					for (int i = 0; i < attachmentPoints.Length; i++)
 					{
 						if (attachmentPoints[i].Code == name)
@@ -451,11 +448,11 @@ namespace SoundOfConfession
 			if (!IsValidBellBlock()) return null;
 			// Meshes are cached per block code and part. Callers Clone before Rotate or Translate
 			// so the cached mesh is never changed.
-			string text = ((Block)Block).Code.ToString() + "-" + name;
-			if (!((ICoreAPICommon)Api).ObjectCache.TryGetValue(text, out var value))
+			string key = Block.Code.ToString() + "-" + name;
+			if (!Api.ObjectCache.TryGetValue(key, out var value))
 			{
-				Shape shape = Api.Assets.TryGet(new AssetLocation("confession", ((Block)Block).Attributes["shapes"][name].AsString() + ".json")).ToObject<Shape>();
-				((ICoreClientAPI)Api).Tesselator.TesselateShape((Block)Block, shape, out var modeldata);
+				Shape shape = Api.Assets.TryGet(new AssetLocation("confession", Block.Attributes["shapes"][name].AsString() + ".json")).ToObject<Shape>();
+				((ICoreClientAPI)Api).Tesselator.TesselateShape(Block, shape, out var modeldata);
 				if (name == "bell" || name == "clapper")
 				{
 					// Attachment points are in shape units, and dividing by 16 converts them to
@@ -463,7 +460,7 @@ namespace SoundOfConfession
 					// bell's attachment point, then moved so that point sits on the frame's point.
 					modeldata.Scale(GetOrLoadAttachmentPoint("BellAttachmentBell") / 16f, bellSimulation.scale, bellSimulation.scale, bellSimulation.scale).Translate((GetOrLoadAttachmentPoint("BellAttachmentFrame") - GetOrLoadAttachmentPoint("BellAttachmentBell")) / 16f);
 				}
-				((ICoreAPICommon)Api).ObjectCache[text] = modeldata;
+				Api.ObjectCache[key] = modeldata;
 				return modeldata;
 			}
 			return (MeshData)value;
