@@ -27,7 +27,6 @@ namespace SoundOfConfession
             base.OnLoaded(api);
             if (api.Side != EnumAppSide.Client) return;
 
-            ICoreClientAPI capi = api as ICoreClientAPI;
             string createdByText = "metalmolding";
 
             if (this.Attributes?["createdByText"].Exists == true)
@@ -67,8 +66,8 @@ namespace SoundOfConfession
                         if (resolvedCollObj != null)
                         {
                             // The "handbook" object must exist before "createdBy" is written into
-                            // it. Without this, the indexer on line 77 would have no token to
-                            // write to.
+                            // it. Without this, the indexer below would have no token to write
+                            // to.
                             if (resolvedCollObj.Attributes?["handbook"].Exists != true)
                             {
                                 if (resolvedCollObj.Attributes == null)
@@ -150,8 +149,8 @@ namespace SoundOfConfession
             // nothing happens.
             if (world.Rand.NextDouble() < 0.05)
             {
-                BlockEntityBellMold entityMesh = GetBlockEntity<BlockEntityBellMold>(pos);
-                if (entityMesh?.Temperature > 300)
+                BlockEntityBellMold be = GetBlockEntity<BlockEntityBellMold>(pos);
+                if (be?.Temperature > BlockEntityBellMold.HardenedTemperature)
                 {
                     entity.ReceiveDamage(new DamageSource() {
                         Source = EnumDamageSource.Block,
@@ -177,16 +176,16 @@ namespace SoundOfConfession
             BlockEntity be = byEntity.World.BlockAccessor.GetBlockEntity(blockSel.Position.AddCopy(blockSel.Face.Opposite));
 
             IPlayer player = null;
-            if (byEntity is EntityPlayer)
+            if (byEntity is EntityPlayer entityPlayer)
             {
-                player = byEntity.World.PlayerByUid(((EntityPlayer)byEntity).PlayerUID);
+                player = byEntity.World.PlayerByUid(entityPlayer.PlayerUID);
             }
 
             if (player != null)
             {
-                if (be is BlockEntityBellMold)
+                if (be is BlockEntityBellMold mold)
                 {
-                    if (((BlockEntityBellMold)be).OnPlayerInteract(player, blockSel.Face, blockSel.HitPosition))
+                    if (mold.OnPlayerInteract(player, blockSel.Face, blockSel.HitPosition))
                     {
                         handHandling = EnumHandHandling.PreventDefaultAction;
                     }

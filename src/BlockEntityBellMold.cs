@@ -15,7 +15,7 @@ namespace SoundOfConfession
         /// <summary>
         /// Below this temperature the casting is hard and the mold no longer burns.
         /// </summary>
-        private const float HardenedTemperature = 300;
+        public const float HardenedTemperature = 300;
 
         public ItemStack metalContent;
         private int fillLevel;
