@@ -1,6 +1,3 @@
-using System.Linq;
-using System.Reflection.Metadata.Ecma335;
-using System.Xml.Linq;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -35,11 +32,11 @@ namespace SoundOfConfession
             }
 
             // No rope block is placed here. The request goes to the transmission block entity as
-            // packet 1002, the same value as BlockBellTransmission.PacketExtendRope. The server
-            // reports no placement, so only the transmission takes a rope from the hand.
+            // an extend-rope packet. The server reports no placement, so only the transmission
+            // takes a rope from the hand.
             if (world.Side == EnumAppSide.Client)
             {
-                (api as ICoreClientAPI)?.Network.SendBlockEntityPacket(transmissionPos, 1002);
+                (api as ICoreClientAPI)?.Network.SendBlockEntityPacket(transmissionPos, BlockBellTransmission.PacketExtendRope);
             }
 
             return world.Side == EnumAppSide.Client;

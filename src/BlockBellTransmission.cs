@@ -13,8 +13,7 @@ namespace SoundOfConfession
     public class BlockBellTransmission : Block
     {
         /// <summary>
-        /// Packet ids must match what the transmission block entity handles. BlockBellRope also
-        /// sends 1002 as a literal.
+        /// Packet ids must match what the transmission block entity handles.
         /// </summary>
         public const int PacketPullStart = 1000;
         public const int PacketPullStop = 1001;
