@@ -68,7 +68,7 @@ namespace SoundOfConfession
         /// </summary>
         private bool DoExchange(IWorldAccessor world, IPlayer byPlayer, BlockPos pos)
         {
-            var domain = byPlayer.CurrentBlockSelection.Block.Code.FirstCodePart();
+            var firstCodePart = byPlayer.CurrentBlockSelection.Block.Code.FirstCodePart();
             var facing = byPlayer.CurrentBlockSelection.Block.Variant[variantCode];
             ItemStack OldItemStack = new ItemStack(byPlayer.CurrentBlockSelection.Block, 1);
             
@@ -86,7 +86,7 @@ namespace SoundOfConfession
                     currentPage = currentPage + 1;
                     // The resulting variant must exist or the interaction fails and the block is
                     // left unchanged.
-                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{domain}-{currentPage}-{facing}")) ?? null;
+                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{firstCodePart}-{currentPage}-{facing}"));
                         if (NewBlock != null) 
                         {
                             (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.BlockInteract);
@@ -97,7 +97,7 @@ namespace SoundOfConfession
                 }
                 else
                 {
-                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{domain}-0-{facing}")) ?? null;
+                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{firstCodePart}-0-{facing}"));
                     if (NewBlock != null) 
                     {
                         (byPlayer as IClientPlayer)?.TriggerFpAnimation(EnumHandInteract.BlockInteract);
@@ -114,7 +114,7 @@ namespace SoundOfConfession
                 if (currentPage != 0)
                 {
                     currentPage = currentPage - 1;
-                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{domain}-{currentPage}-{facing}")) ?? null;
+                    Block NewBlock = world.GetBlock(new AssetLocation($"confession:{firstCodePart}-{currentPage}-{facing}"));
                     if (NewBlock != null)
                     {
                         world.BlockAccessor.SetBlock(NewBlock.BlockId, pos, OldItemStack);
@@ -128,12 +128,11 @@ namespace SoundOfConfession
             else if (((!byPlayer.Entity.Controls.CtrlKey && byPlayer.CurrentBlockSelection.SelectionBoxIndex == 1) || (!byPlayer.Entity.Controls.CtrlKey && byPlayer.CurrentBlockSelection.SelectionBoxIndex == 0)))
             {
                 // Picking up is any right-click without Ctrl on either selection box.
-                bool flag = true;
                 if (byPlayer.CurrentBlockSelection.Block != null)
                 {
                     // The dropped stack always uses the north-facing variant, so inventory books
                     // share one code per page whatever their placed facing.
-                    Block PickupBlock = world.GetBlock(new AssetLocation($"confession:{domain}-{currentPage}-north")) ?? null;
+                    Block PickupBlock = world.GetBlock(new AssetLocation($"confession:{firstCodePart}-{currentPage}-north"));
                     OldItemStack = new ItemStack(PickupBlock, 1);
 
                     // If the inventory is full, the book drops as an item half a block into the
@@ -150,13 +149,9 @@ namespace SoundOfConfession
                     eventTree["byentityid"] = new LongAttribute(byPlayer.Entity.EntityId);
                     world.Api.Event.PushEvent("onitemcollected", eventTree);
 
-                    if (flag)
-                    {
-                        flag = false;
-                        // Removes the book only after the item has been handed out or spawned.
-                        world.BlockAccessor.SetBlock(0, pos);
-                        world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
-                    }
+                    // Removes the book only after the item has been handed out or spawned.
+                    world.BlockAccessor.SetBlock(0, pos);
+                    world.BlockAccessor.TriggerNeighbourBlockUpdate(pos);
 
                     if (PickUpSound != null) world.PlaySoundAt(new AssetLocation(PickUpSound), pos.X, pos.Y, pos.Z, byPlayer, true, 32, 1f);
                 }
