@@ -78,9 +78,9 @@ namespace SoundOfConfession
                 .Translate(0.5f, 0.5f, 0.5f)
                 .RotateY(angleYRad)
                 .Translate(-0.5f, -0.5f, -0.5f)
-                .Translate(rotorAxis.X / 16f, rotorAxis.Y / 16, rotorAxis.Z / 16f)
+                .Translate(rotorAxis.X / 16f, rotorAxis.Y / 16f, rotorAxis.Z / 16f)
                 .RotateX(bellSimulation.bellAngle)
-                .Translate(-rotorAxis.X / 16f, -rotorAxis.Y / 16, -rotorAxis.Z / 16f)
+                .Translate(-rotorAxis.X / 16f, -rotorAxis.Y / 16f, -rotorAxis.Z / 16f)
                 .Values;
             // The rotor and the bell share one matrix, so they swing together.
             rapi.RenderMultiTextureMesh(rotorMeshref, "tex", 0);
@@ -93,9 +93,9 @@ namespace SoundOfConfession
                 .Translate(0.5f, 0.5f, 0.5f)
                 .RotateY(angleYRad)
                 .Translate(-0.5f, -0.5f, -0.5f)
-                .Translate(rotorAxis.X / 16f, rotorAxis.Y / 16, rotorAxis.Z / 16f)
+                .Translate(rotorAxis.X / 16f, rotorAxis.Y / 16f, rotorAxis.Z / 16f)
                 .RotateX(bellSimulation.clapperAngle)
-                .Translate(-rotorAxis.X / 16f, -rotorAxis.Y / 16, -rotorAxis.Z / 16f)
+                .Translate(-rotorAxis.X / 16f, -rotorAxis.Y / 16f, -rotorAxis.Z / 16f)
                 .Values;
             rapi.RenderMultiTextureMesh(clapperMeshref, "tex", 0);
             

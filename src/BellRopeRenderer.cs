@@ -193,7 +193,7 @@ namespace SoundOfConfession
 
         private float GetRopeOffsetY(float time, float strength)
         {
-            float phase = time * Speed * 2f * 3.14159265f;
+            float phase = time * Speed * 2f * MathF.PI;
             // Ranges from 0 down to -Amplitude, so the rope only dips below its rest position. At
             // phase π it is -0.7.
             float sine = -Amplitude * (0.5f - 0.5f * GameMath.Cos(phase));
